@@ -41,6 +41,9 @@ namespace RenbeVo.Host
         private object _shownInquiry;
         private ScreenBase _shownScreen;
 
+        /// <summary>The current campaign's behaviours and models.</summary>
+        public CampaignGameStarter Starter { get { return _starter; } }
+
         public GameHost(TextWriter output, string moduleFolder = null)
         {
             _out = output;
