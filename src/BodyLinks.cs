@@ -75,7 +75,7 @@ namespace DRADATO.CharacterStudio
             internal void Attach()
             {
                 var p = Face.Parameters(_vm);
-                // Maps each deform key id, with its first seven characters dropped, to its key
+                // Maps each deform key id, with its "dradato_cs_" prefix dropped, to its key
                 // index for the current race, gender and age.
                 var dradato = new Dictionary<string,int>();
                 int length = MBBodyProperties.GetFaceGenInstancesLength(
@@ -86,7 +86,7 @@ namespace DRADATO.CharacterStudio
                     string id = MBBodyProperties.GetDeformKeyData(
                         i, p.CurrentRace, p.CurrentGender, (int)p.CurrentAge).Id;
                     if (id != null && id.StartsWith("dradato_cs_",StringComparison.Ordinal))
-                        dradato[id.Substring(7)] = i;
+                        dradato[id.Substring("dradato_cs_".Length)] = i;
                 }
                 // Pairs are kept across calls. Marking all of them missing first means a pair
                 // whose keys are gone stays in _pairs but is skipped by Find, the ordering, Change
@@ -252,7 +252,7 @@ namespace DRADATO.CharacterStudio
             if (!States.TryGetValue(vm,out state)) { Attach(vm); States.TryGetValue(vm,out state); }
             // An id that carries the prefix is trimmed the same way Attach trims its keys.
             return state == null ? null : state.Find(id.StartsWith("dradato_cs_",StringComparison.Ordinal)
-                ? id.Substring(7) : id);
+                ? id.Substring("dradato_cs_".Length) : id);
         }
 
         /// <summary>

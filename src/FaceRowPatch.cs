@@ -5,7 +5,9 @@
  * right and a slider bound to Min, Max, Value and IsDiscrete below them. FaceBodyRowPatch swaps
  * the body list's item template for that same FaceGenProperty, and FaceBodySpacingPatch adjusts
  * that list's attributes. FaceHairPatch adds the CsHair and CsHairFlip rows under the hair colour
- * selector, visible only while CsEnabled is true.
+ * selector, visible only while CsEnabled is true. FaceTattooPatch adds the CsTattoo row under the
+ * tattoo colour selector, and FaceToolsPatch adds the CsPreview rows with their reset button and the
+ * preset buttons beside the undo and redo buttons, both shown only while CsEnabled is true.
  */
 using System.Collections.Generic;
 using Bannerlord.UIExtenderEx.Attributes;
@@ -115,6 +117,61 @@ namespace DRADATO.CharacterStudio
 " <FaceGenProperty DataSource=\"{CsHair}\" MarginTop=\"12\" />\n" +
 " <FaceGenProperty DataSource=\"{CsHairFlip}\" MarginTop=\"6\" />\n" +
 " </Children></NavigatableListPanel>\n" +
+"</Widgets>";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Appends the tattoo blend row after the TattooColor selector, in a panel shown only while
+    /// CsEnabled is true.
+    /// </summary>
+    [PrefabExtension("FaceGenTaint", "descendant::FaceGenColorSelector[@Id='TattooColor']")]
+    internal sealed class FaceTattooPatch : PrefabExtensionInsertPatch
+    {
+        public override InsertType Type { get { return InsertType.Append; } }
+
+        [PrefabExtensionText(false)]
+        public string Content
+        {
+            get
+            {
+                return
+"<Widget WidthSizePolicy=\"CoverChildren\" HeightSizePolicy=\"CoverChildren\" HorizontalAlignment=\"Center\" IsVisible=\"@CsEnabled\"><Children>\n" +
+" <FaceGenProperty DataSource=\"{CsTattoo}\" MarginTop=\"12\" />\n" +
+"</Children></Widget>";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Appends, after the undo and redo buttons, the preview rows with their reset button and the
+    /// preset buttons; the commands are FaceToolsMixin's.
+    /// </summary>
+    [PrefabExtension("FaceGen", "descendant::ListPanel[@Id='UndoRedoButtons']")]
+    internal sealed class FaceToolsPatch : PrefabExtensionInsertPatch
+    {
+        public override InsertType Type { get { return InsertType.Append; } }
+
+        [PrefabExtensionText(true)]
+        public string Content
+        {
+            get
+            {
+                return
+"<Widgets>\n" +
+" <ListPanel Id=\"CsTools\" WidthSizePolicy=\"CoverChildren\" HeightSizePolicy=\"CoverChildren\" StackLayout.LayoutMethod=\"VerticalTopToBottom\" IsVisible=\"@CsEnabled\"><Children>\n" +
+"  <NavigatableListPanel Id=\"CsPreviewControls\" DataSource=\"{CsPreview}\" WidthSizePolicy=\"CoverChildren\" HeightSizePolicy=\"CoverChildren\" StackLayout.LayoutMethod=\"VerticalTopToBottom\"><ItemTemplate>\n" +
+"   <FaceGenProperty HorizontalAlignment=\"Center\" MarginTop=\"6\" />\n" +
+"  </ItemTemplate></NavigatableListPanel>\n" +
+"  <ButtonWidget Command.Click=\"ExecuteCsResetPreview\"><Children><TextWidget Text=\"{=cs_preview_reset}Reset preview\" /></Children></ButtonWidget>\n" +
+"  <ListPanel Id=\"CsPresetButtons\" StackLayout.LayoutMethod=\"HorizontalLeftToRight\"><Children>\n" +
+"   <ButtonWidget Command.Click=\"ExecuteCsSave\"><Children><TextWidget Text=\"{=cs_preset_save}Save preset\" /></Children></ButtonWidget>\n" +
+"   <ButtonWidget Command.Click=\"ExecuteCsLoad\"><Children><TextWidget Text=\"{=cs_preset_load}Load preset\" /></Children></ButtonWidget>\n" +
+"   <ButtonWidget Command.Click=\"ExecuteCsImport\"><Children><TextWidget Text=\"{=cs_preset_import}Import\" /></Children></ButtonWidget>\n" +
+"   <ButtonWidget Command.Click=\"ExecuteCsExport\"><Children><TextWidget Text=\"{=cs_preset_export}Export\" /></Children></ButtonWidget>\n" +
+"  </Children></ListPanel>\n" +
+" </Children></ListPanel>\n" +
 "</Widgets>";
             }
         }

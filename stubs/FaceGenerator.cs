@@ -287,8 +287,10 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
             genderBasedSelectedValues[_selectedGender * 2 + 1] = _faceGenerationParams.CurrentBeard;
         }
 
-        /// <summary>A new age may leave fewer picks (no beard for a child): picks are kept in range.</summary>
-        private void OnAgeChanged()
+        private void OnAgeChanged() { KeepPicksInRange(); }
+
+        /// <summary>A new age or race may leave fewer picks (no beard for a child): picks are kept in range.</summary>
+        private void KeepPicksInRange()
         {
             int hair = 0, beard = 0, texture = 0, teeth = 0, tattoo = 0, voice = 0, eyebrow = 0;
             float scale = 0f;
@@ -320,6 +322,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
             AddCommand();
             _selectedRace = index;
             _faceGenerationParams.CurrentRace = index;
+            KeepPicksInRange();
             Refresh(true);
             UpdateFace();
         }

@@ -204,7 +204,7 @@ namespace TaleWorlds.MountAndBlade
     }
 
     /// <summary>
-    /// An action set by name. Every race has its warrior set, which holds only the idle action;
+    /// An action set by name. Every race has its warrior set, which holds only the idle actions;
     /// only humans have the "_facegen" set, which holds every action.
     /// </summary>
     public struct MBActionSet : IEquatable<MBActionSet>
@@ -217,7 +217,7 @@ namespace TaleWorlds.MountAndBlade
 
         public static bool CheckActionAnimationClipExists(MBActionSet actionSet, ref ActionIndexCache actionCode)
         {
-            return actionSet.IsValid && actionCode.Index >= 0 && (actionSet._name.EndsWith("_facegen", StringComparison.Ordinal) || actionCode.Name == "act_inventory_idle");
+            return actionSet.IsValid && actionCode.Index >= 0 && (actionSet._name.EndsWith("_facegen", StringComparison.Ordinal) || actionCode.Name.StartsWith("act_inventory_idle", StringComparison.Ordinal));
         }
 
         public bool Equals(MBActionSet other) { return _name == other._name; }

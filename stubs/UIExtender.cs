@@ -125,9 +125,7 @@ namespace Bannerlord.UIExtenderEx
             XmlNode after = target;
             foreach (XmlNode node in nodes)
             {
-                XmlNode imported = document.ImportNode(node, true);
-                if (type == InsertType.Child) target.AppendChild(imported);
-                else after = target.ParentNode.InsertAfter(imported, after);
+                after = target.ParentNode.InsertAfter(document.ImportNode(node, true), after);
             }
             if (type == InsertType.Replace) target.ParentNode.RemoveChild(target);
         }
@@ -162,8 +160,8 @@ namespace Bannerlord.UIExtenderEx.Attributes
 
 namespace Bannerlord.UIExtenderEx.Prefabs2
 {
-    /// <summary>Replace swaps the target for the content, Append puts it after the target, Child inside it.</summary>
-    public enum InsertType { Replace, Append, Child }
+    /// <summary>Replace swaps the target for the content, Append puts it after the target.</summary>
+    public enum InsertType { Replace, Append }
 
     public abstract class PrefabExtensionInsertPatch
     {
