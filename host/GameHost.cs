@@ -301,7 +301,7 @@ namespace RenbeVo.Host
 
         private void Tableau(CharacterObject character)
         {
-            var tableau = new BasicCharacterTableau(character.GetBodyProperties(character.Equipment), character.IsFemale, character.Race);
+            var tableau = new BasicCharacterTableau(character.GetBodyProperties(character.Equipment), character.IsFemale);
             tableau.RefreshCharacterTableau();
             _out.WriteLine("Save preview of " + character.StringId + ": " + (tableau.Visuals.SkinParams._gender == 1 ? "female" : "male") + " skin.");
         }

@@ -20,8 +20,8 @@ namespace RenbeVo.Host
         internal static void Populate(Campaign campaign)
         {
             var objects = MBObjectManager.Instance;
-            var player = new Clan("clan_stonehall", new TextObject("Stonehall"));
-            var rival = new Clan("clan_ravenmoor", new TextObject("Ravenmoor"));
+            var player = new Clan(new TextObject("Stonehall"));
+            var rival = new Clan(new TextObject("Ravenmoor"));
             campaign.PlayerClan = player;
             campaign.MainHero = AddHero(campaign, objects, "main_hero", "Aldric", player, false, 25f, 1);
             AddHero(campaign, objects, "hero_maren", "Maren", player, true, 22f, 2);

@@ -151,10 +151,9 @@ namespace TaleWorlds.CampaignSystem
 
     public sealed class Clan
     {
-        public Clan(string stringId, TextObject name) { StringId = stringId; Name = name; }
+        public Clan(TextObject name) { Name = name; }
 
         public static Clan PlayerClan { get { return Campaign.Current?.PlayerClan; } }
-        public string StringId { get; }
         public TextObject Name { get; }
     }
 

@@ -346,8 +346,8 @@ namespace TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator
         {
             BodyGen = new TaleWorlds.Core.BodyGenerator(character);
             DataSource = new FaceGenVM(BodyGen, this, affirmativeAction, negativeAction, openedFromMultiplayer, false);
-            SceneLayer = new ScreenLayer("SceneLayer");
-            GauntletLayer = new ScreenLayer("GauntletLayer");
+            SceneLayer = new ScreenLayer();
+            GauntletLayer = new ScreenLayer();
             RefreshCharacterEntity();
         }
 
@@ -366,7 +366,7 @@ namespace TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator
             var data = new AgentVisualsData().ActionSet(MBGlobals.GetActionSetWithSuffix(FaceGen.GetBaseMonsterFromRace(BodyGen.Race), BodyGen.IsFemale, "_warrior"));
             _nextVisualToShow = new AgentVisuals(data);
             _nextVisualToShow.Refresh(false, false, BodyGen.Character.Equipment, false, false);
-            var skin = new SkinGenerationParams { _gender = BodyGen.IsFemale ? 1 : 0, _race = BodyGen.Race, _faceDirtAmount = BodyGen.Character.FaceDirtAmount };
+            var skin = new SkinGenerationParams { _gender = BodyGen.IsFemale ? 1 : 0, _faceDirtAmount = BodyGen.Character.FaceDirtAmount };
             _nextVisualToShow.GetVisuals().AddSkinMeshes(skin, BodyGen.CurrentBodyProperties, true, true);
         }
 

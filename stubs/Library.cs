@@ -173,7 +173,7 @@ namespace TaleWorlds.ObjectSystem
 
 namespace TaleWorlds.InputSystem
 {
-    public enum InputKey { Escape, Enter, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum InputKey { F7 }
 
     public static class Input
     {
@@ -195,15 +195,11 @@ namespace TaleWorlds.ScreenSystem
 {
     public class ScreenLayer
     {
-        public ScreenLayer(string name) { Name = name; }
-        public string Name { get; }
     }
 
     public class ScreenBase
     {
         private readonly List<ScreenLayer> _layers = new List<ScreenLayer>();
-
-        public IReadOnlyList<ScreenLayer> Layers { get { return _layers; } }
 
         protected virtual void OnInitialize() { }
         protected virtual void OnFrameTick(float dt) { }

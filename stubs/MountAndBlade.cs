@@ -159,7 +159,6 @@ namespace TaleWorlds.MountAndBlade
     public struct SkinGenerationParams
     {
         public int _gender;
-        public int _race;
         public float _faceDirtAmount;
     }
 
@@ -286,13 +285,11 @@ namespace TaleWorlds.MountAndBlade.View.Tableaus
     {
         private readonly BodyProperties _bodyProperties;
         private readonly bool _isFemale;
-        private readonly int _race;
 
-        public BasicCharacterTableau(BodyProperties bodyProperties, bool isFemale, int race)
+        public BasicCharacterTableau(BodyProperties bodyProperties, bool isFemale)
         {
             _bodyProperties = bodyProperties;
             _isFemale = isFemale;
-            _race = race;
         }
 
         public MBAgentVisuals Visuals { get; private set; }
@@ -300,7 +297,7 @@ namespace TaleWorlds.MountAndBlade.View.Tableaus
         public void RefreshCharacterTableau()
         {
             int teenager = Campaign.Current?.Models.AgeModel.BecomeTeenagerAge ?? 14;
-            var skin = new SkinGenerationParams { _gender = _isFemale && _bodyProperties.Age >= teenager ? 1 : 0, _race = _race };
+            var skin = new SkinGenerationParams { _gender = _isFemale && _bodyProperties.Age >= teenager ? 1 : 0 };
             Visuals = new MBAgentVisuals();
             MBAgentVisuals.FillEntityWithBodyMeshesWithoutAgentVisuals(Visuals, skin, _bodyProperties);
         }
