@@ -19,6 +19,7 @@ namespace RenbeVo.Tests
         static Play()
         {
             Directory.CreateDirectory(Home);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Home, true);
             Environment.SetEnvironmentVariable("HOME", Home);
             Host = new GameHost(Output);
             Host.Start();
