@@ -96,7 +96,7 @@ public class CampaignTests
     public void ACorruptSaveFailsAndLeavesTheStore()
     {
         string before = Log;
-        Assert.Contains("[error] InvalidDataException: Character Studio saved chunk count is out of range.", Play.Fresh("load " + SaveFile("corrupt", (S, ""), (C, -1))));
+        Assert.Contains("[error] InvalidDataException: " + Play.Title + " saved chunk count is out of range.", Play.Fresh("load " + SaveFile("corrupt", (S, ""), (C, -1))));
         Assert.Contains("Could not load saved character edits", Since(before));
         Play.Fresh("key F7", "5", "2", "cancel", "key F7", "1", "1", "set -104 0.4", "call ExecuteDone");
         string valid = State(Entry("$options", "customAge", "1"));

@@ -14,7 +14,8 @@ namespace RenbeVo.Tests;
 
 public class EditorTests
 {
-    const string Chooser = "== Character Studio ==", Screen = "[screen] StudioEditScreen open", Notice = "[message] [DRADATO] ";
+    static readonly string Chooser = "== " + Play.Title + " ==";
+    const string Screen = "[screen] StudioEditScreen open", Notice = "[message] [DRADATO] ";
     const string Archer = "sylvan_archer", NoMatch = Notice + "No characters matched that search.", BadName = Notice + "Use a name from 1 to 100 characters without control characters.";
     const string TroopActions = "  1. Edit minimum appearance\n  2. Edit maximum appearance\n  3. Set one appearance for every troop\n  4. Edit hairstyle tags\n" +
         "  5. Edit beard tags\n  6. Edit tattoo tags\n  7. Rename character\n  8. Export appearance to clipboard\n  9. Import appearance from clipboard\n";
@@ -63,7 +64,7 @@ public class EditorTests
     [Fact]
     public void PlayerCharacterOpensTheMainHerosActions()
     {
-        Assert.Contains("== Aldric Stonehall — Character Studio ==\nAppearance and identity\n  1. Edit appearance\n  2. Appearance progression\n  3. Rename character\n" +
+        Assert.Contains("== Aldric Stonehall — " + Play.Title + " ==\nAppearance and identity\n  1. Edit appearance\n  2. Appearance progression\n  3. Rename character\n" +
             "  4. Export appearance to clipboard\n  5. Import appearance from clipboard\n(answer", Play.Fresh("key F7", "1"));
     }
 
@@ -73,7 +74,7 @@ public class EditorTests
     {
         Assert.Contains("== Choose character ==\n" + Page("1 of 1", "Aldric Stonehall [main_hero]", "Maren Stonehall [hero_maren]", "Osric Stonehall [hero_osric]", "Tobin Stonehall [hero_tobin]"),
             Play.Fresh("key F7", "2"));
-        Assert.Contains("== Osric Stonehall — Character Studio ==", Play.Run("3"));
+        Assert.Contains("== Osric Stonehall — " + Play.Title + " ==", Play.Run("3"));
     }
 
     // Job 3 rule: 30 a page, "Next page" only while entries remain, "Previous page" only after the first page.
@@ -93,7 +94,7 @@ public class EditorTests
     public void FindMatchesNamesOrIdsOfOneKindSortedByName()
     {
         Assert.Contains(Page("1 of 1", "Eastern Archer", "Highland Archer", "Northern Archer", "Southern Archer", "Sylvan Archer", "Western Archer"), Play.Fresh("key F7", "4", "ARCH"));
-        Assert.Contains("== Sylvan Archer — Character Studio ==", Play.Run("5", "cancel"));
+        Assert.Contains("== Sylvan Archer — " + Play.Title + " ==", Play.Run("5", "cancel"));
         Assert.Contains(NoMatch, Play.Run("key F7", "3", "archer"));
         Assert.Contains(NoMatch, Play.Run("key F7", "4", "aldric"));
         Assert.Contains(Page("1 of 1", "Northern Recruit"), Play.Run("key F7", "4", "nORTHERN rEC", "cancel"));
@@ -106,7 +107,7 @@ public class EditorTests
     [Fact]
     public void ActionMenusFollowTheCharacterAndItsSavedEdits()
     {
-        Assert.Contains("== Northern Recruit — Character Studio ==\nTroop appearance ranges apply to units spawned from this character template.\n" + TroopActions + "(answer",
+        Assert.Contains("== Northern Recruit — " + Play.Title + " ==\nTroop appearance ranges apply to units spawned from this character template.\n" + TroopActions + "(answer",
             Play.Fresh("key F7", "4", "northern_recruit", "1", "7", "Shield Wall"));
         Assert.Contains(TroopActions + "  10. Restore original troop appearance\n  11. Restore original troop name\n  12. Restore original troop\n(answer", OnTroop("northern_recruit", "cancel"));
         OnTroop("northern_recruit", "12");
@@ -228,7 +229,7 @@ public class EditorTests
         Play.Fresh("key F7", "4", Archer, "1", "8");
         string good = Clipboard, body = Regex.Match(good, "<BodyProperties [^>]*/>").Value;
         string Set(string name, string value) => Regex.Replace(good, " " + name + "=\"[^\"]*\"", " " + name + "=\"" + value + "\"");
-        string empty = "The clipboard does not contain a valid appearance preset.", notXml = "Copy a Character Studio preset or native BodyProperties value",
+        string empty = "The clipboard does not contain a valid appearance preset.", notXml = "Copy a " + Play.Title + " preset or native BodyProperties value",
             format = "This appearance preset format is not supported.", race = "This appearance requires a race that is not installed.", dirt = "The appearance has an invalid dirt";
         foreach (var (clip, notice) in new[]
         {

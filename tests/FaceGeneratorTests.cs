@@ -178,7 +178,7 @@ namespace RenbeVo.Tests
             Play.Fresh("bodygen main_hero", "set -17 1.5", "call ExecuteUndo");
             string before = Play.Run("rows");
             Assert.Contains("undo False, redo True", before);
-            Assert.Contains("[message] Character Studio could not restore this appearance: The appearance has invalid age, weight or build values.",
+            Assert.Contains("[message] " + Play.Title + " could not restore this appearance: The appearance has invalid age, weight or build values.",
                 Play.Run("call ExecuteRedo"));
             Assert.Equal(before, Play.Run("rows"));
         }
@@ -225,7 +225,7 @@ namespace RenbeVo.Tests
             Assert.Equal(body, View.BodyGen.CurrentBodyProperties);
             Assert.Equal(before, Play.Run("rows"));
             Input.SetClipboardText(BodyXml(25, 30f));
-            Assert.Contains("[message] Character Studio: The appearance contains an invalid hairstyle index (25; available 20).", Play.Run("call ExecuteCsImport"));
+            Assert.Contains("[message] " + Play.Title + ": The appearance contains an invalid hairstyle index (25; available 20).", Play.Run("call ExecuteCsImport"));
             Assert.Equal(before, Play.Run("rows"));
         }
 

@@ -82,7 +82,7 @@ public class FaceToolsTests
         foreach (var refusal in refusals)
         {
             Input.SetClipboardText(refusal.Key);
-            Assert.Matches("^\\[message\\] Character Studio: .*" + Regex.Escape(refusal.Value), Play.Run("call ExecuteCsImport"));
+            Assert.Matches("^\\[message\\] " + Play.Title + ": .*" + Regex.Escape(refusal.Value), Play.Run("call ExecuteCsImport"));
             Assert.Equal(before, Play.Run("rows"));
         }
 
@@ -116,7 +116,7 @@ public class FaceToolsTests
         {
             _failArmed = true;
             Input.SetClipboardText(Preset(key, dirt: "0.625"));
-            Assert.Equal("[message] Character Studio: The preview could not be rebuilt.\n", Play.Run("call ExecuteCsImport").Replace("\r", ""));
+            Assert.Equal("[message] " + Play.Title + ": The preview could not be rebuilt.\n", Play.Run("call ExecuteCsImport").Replace("\r", ""));
             Assert.Equal(before, Play.Run("rows"));
         }
         finally

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using RenbeVo.Host;
+using TaleWorlds.Library;
 using Xunit;
 
 // Harmony patches are process-wide: the module is loaded once and every test plays through it in turn.
@@ -16,6 +19,9 @@ namespace RenbeVo.Tests
         internal static readonly string StartOutput;
         internal static readonly GameHost Host;
 
+        /// <summary>The add-on's own name, as the title of its chooser shows it.</summary>
+        internal static readonly string Title;
+
         static Play()
         {
             Directory.CreateDirectory(Home);
@@ -24,9 +30,12 @@ namespace RenbeVo.Tests
             Host = new GameHost(Output);
             Host.Start();
             StartOutput = Take();
+            Title = Regex.Match(Run("key F7"), "^== (.+) ==", RegexOptions.Multiline).Groups[1].Value;
+            InformationManager.CloseInquiry();
         }
 
-        internal static string Documents { get { return Path.Combine(Home, "Documents", "Mount and Blade II Bannerlord", "Configs"); } }
+        /// <summary>The add-on's config folder: Configs in the game's folder under the documents.</summary>
+        internal static string Documents { get { return Path.Combine(Directory.GetDirectories(Path.Combine(Home, "Documents")).Single(), "Configs"); } }
 
         private static string Take()
         {
@@ -45,7 +54,7 @@ namespace RenbeVo.Tests
         /// <summary>A fresh campaign, with no inquiry or screen left open.</summary>
         internal static string Fresh(params string[] lines)
         {
-            TaleWorlds.Library.InformationManager.CloseInquiry();
+            InformationManager.CloseInquiry();
             Run("new");
             return Run(lines);
         }

@@ -20,7 +20,7 @@ namespace RenbeVo.Tests
         [Fact]
         public void TheModuleStartsTheWayTheGameStartsIt()
         {
-            Assert.Contains("Character Studio 1.0.2 loaded.", Log);
+            Assert.Contains(Play.Title + " 1.0.2 loaded.", Log);
             Assert.Matches("OnBeforeInitialModuleScreenSetAsRoot: InvalidOperationException: The native appearance engine is not loaded\\.\\s+Campaign: main_hero", Play.StartOutput);
             Play.Fresh();
             var behaviors = Play.Host.Starter.CampaignBehaviors.Select(b => b.GetType().Name).ToList();
@@ -29,7 +29,7 @@ namespace RenbeVo.Tests
             AgeModel age = Campaign.Current.Models.AgeModel;
             Assert.Equal("StudioAgeModel", age.GetType().Name);
             Assert.IsType<DefaultAgeModel>(age.BaseModel);
-            Assert.Contains("== Character Studio ==", Play.Run("key F7"));
+            Assert.Contains("== " + Play.Title + " ==", Play.Run("key F7"));
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace RenbeVo.Tests
         {
             Assert.Contains("Character renamed to Bran.", Play.Fresh("key F7", "1", "3", "Bran"));
             string menu = Play.Run("end", "key F7", "1");
-            Assert.Contains("Aldric Stonehall — Character Studio", menu);
+            Assert.Contains("Aldric Stonehall — " + Play.Title, menu);
             Assert.DoesNotContain("Undo last name change", menu);
         }
     }
