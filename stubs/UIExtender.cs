@@ -43,7 +43,7 @@ namespace Bannerlord.UIExtenderEx
         {
             if (Enabled.Contains(this)) return;
             Enabled.Add(this);
-            object harmony = Activator.CreateInstance(HarmonyType("Harmony"), "bannerlord.uiextender.ex." + _moduleName);
+            object harmony = Activator.CreateInstance(HarmonyType("Harmony"), "uiextender." + _moduleName);
             foreach (Type mixin in _types.Where(type => type.IsDefined(typeof(ViewModelMixinAttribute), false)))
             {
                 Type viewModel = ViewModelOf(mixin);
