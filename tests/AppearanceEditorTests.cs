@@ -24,7 +24,6 @@ namespace RenbeVo.Tests
         private static string[] With(string[] first, params string[] more) { return first.Concat(more).ToArray(); }
         private static CharacterObject Character(string id) { return MBObjectManager.Instance.GetObject<CharacterObject>(id); }
         private static string HeroBody(string id) { return Character(id).GetBodyProperties(Character(id).Equipment).ToString(); }
-        private static BodyGeneratorView View { get { return (BodyGeneratorView)((IFaceGeneratorScreen)ScreenManager.TopScreen).Handler; } }
         private static bool StateDisabled { get { return Game.Current.GameStateManager.ActiveStateDisabled; } }
 
         /// <summary>The add-on's saved entries of one character, read from a save file.</summary>
@@ -42,13 +41,13 @@ namespace RenbeVo.Tests
         {
             string open = Play.Fresh("key F7", "2", "2", "1");
             Assert.Contains("[screen] StudioEditScreen open", open);
-            Assert.Same(Character("hero_maren"), View.BodyGen.Character);
+            Assert.Same(Character("hero_maren"), Play.View.BodyGen.Character);
             Assert.True(StateDisabled);
             string rows = Play.Run("rows");
             Assert.StartsWith("gender 1, race 0,", rows);
             Assert.Contains("-19 Age = 22 ", rows);
             Assert.Contains("-17 Weight = 0.5 ", rows);
-            Assert.Equal(HeroBody("hero_maren"), View.BodyGen.CurrentBodyProperties.ToString());
+            Assert.Equal(HeroBody("hero_maren"), Play.View.BodyGen.CurrentBodyProperties.ToString());
             Assert.Equal("No preview is shown yet (tick first).\n", Play.Run("preview").Replace("\r", ""));
             Assert.StartsWith("Preview: action set as_human_female_warrior, female skin", Play.Run("tick", "preview"));
             Assert.Contains("Gender 0.", Play.Run("gender 0"));
@@ -95,7 +94,7 @@ namespace RenbeVo.Tests
         public void TheNativeSaveIsBlockedOnlyWhileTheStudioOwnsTheGenerator()
         {
             Play.Fresh(With(EditMainHero, "set -17 0.9", "gender 1"));
-            View.BodyGen.SaveCurrentCharacter();
+            Play.View.BodyGen.SaveCurrentCharacter();
             Assert.Contains(MainHeroAsStarted, Play.Run("show main_hero"));
             Play.Run("call ExecuteCancel", "bodygen main_hero", "set -17 0.9", "call ExecuteDone");
             Assert.Contains("weight 0.9", Play.Run("show main_hero"));
@@ -127,7 +126,7 @@ namespace RenbeVo.Tests
         public void ASecondApplyOrCancelOnlyCloses()
         {
             Play.Fresh(With(EditMainHero, "set -17 0.8"));
-            FaceGenVM vm = View.DataSource;
+            FaceGenVM vm = Play.View.DataSource;
             Play.Run("call ExecuteDone");
             vm.ExecuteDone();
             vm.ExecuteCancel();

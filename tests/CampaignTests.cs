@@ -20,7 +20,6 @@ public class CampaignTests
     const int Limit = 16384;
     static readonly int[] Studio = Enumerable.Range(63, 33).Concat(Enumerable.Range(104, 3)).ToArray();
     static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "RenbeVo").GetType("DRADATO.CharacterStudio." + name);
-    static string Log => File.ReadAllText(Path.Combine(Play.Documents, "ModLogs", "RenbeVo.log"));
     static string ViewFile => Path.Combine(Play.Documents, "RenbeVo", "view.xml");
     static void ViewCache(bool? value) => AccessTools.Field(T("StudioViewOptions"), "_correctSex").SetValue(null, value);
     static void ViewOption(bool on) => AccessTools.Method(T("StudioViewOptions"), "SetCorrectSex").Invoke(null, new object[] { on });
@@ -52,7 +51,7 @@ public class CampaignTests
 
     static Data D(params object[] pairs) => new Data(pairs);
     static string Run(params string[] lines) => Play.Run(lines);
-    static string Since(string before) => Log.Substring(before.Length);
+    static string Since(string before) => Play.Log.Substring(before.Length);
     static string SaveFileAfter(string name) { Run("save " + Temp(name)); return Temp(name); }
 
     sealed class Data : IDataStore
@@ -95,7 +94,7 @@ public class CampaignTests
     [Fact]
     public void ACorruptSaveFailsAndLeavesTheStore()
     {
-        string before = Log;
+        string before = Play.Log;
         Assert.Contains("[error] InvalidDataException: " + Play.Title + " saved chunk count is out of range.", Play.Fresh("load " + SaveFile("corrupt", (S, ""), (C, -1))));
         Assert.Contains("Could not load saved character edits", Since(before));
         Play.Fresh("key F7", "5", "2", "cancel", "key F7", "1", "1", "set -104 0.4", "call ExecuteDone");
@@ -125,7 +124,7 @@ public class CampaignTests
     public void SessionLaunchRestoresTroopsAndDirtAndDiscardsBadEntries()
     {
         Assert.Contains("Character renamed to Bran.", Play.Fresh("key F7", "4", "sylvan_archer", "1", "7", "Bran"));
-        string before = Log, kept = Entry("northern_recruit", "troop.min", "bad") + Entry("northern_archer", "troop.beard", "braids") +
+        string before = Play.Log, kept = Entry("northern_recruit", "troop.min", "bad") + Entry("northern_archer", "troop.beard", "braids") +
             Entry("hero_maren", "troop.name", "Nobody") + Entry("hero_maren", "dirt", "0.25") + Entry("ghost", "dirt", "0.5");
         Store.SyncData(D(S, State(kept, Entry("hero_osric", "dirt", "1.5"), Entry("hero_tobin", "dirt", "abc"))));
         CampaignEvents.OnSessionLaunchedEvent.Invoke(Play.Host.Starter);
@@ -194,7 +193,7 @@ public class CampaignTests
             Assert.Contains(Preview + "Off", Settings());
             foreach (var (text, unreadable) in new[] { ("not xml", true), ("<CharacterStudioView correctSex=\"false\">" + new string(' ', 5000) + "</CharacterStudioView>", true), ("<Other correctSex=\"false\" />", false) })
             {
-                string before = Log;
+                string before = Play.Log;
                 File.WriteAllText(ViewFile, text);
                 ViewCache(null);
                 Assert.Contains(Preview + "On", Settings());

@@ -29,7 +29,6 @@ public class EditorTests
     static string Page(string page, params string[] entries) => "Page " + page + "\n" + string.Concat(entries.Select((e, i) => "  " + (i + 1) + ". " + (e.Contains('[') || e.EndsWith(" page") ? e : e + " [" + e.ToLowerInvariant().Replace(' ', '_') + "]") + "\n")) + "(answer";
     static string Escaped(string xml) => xml.Replace("<", "&lt;").Replace(">", "&gt;");
     static string WithMaximum(string preset, string body) => Regex.Replace(preset, "<Maximum>.*</Maximum>", "<Maximum>" + Escaped(body) + "</Maximum>");
-    static string Log => File.ReadAllText(Path.Combine(Play.Documents, "ModLogs", "RenbeVo.log"));
 
     // Job 1: F7 opens the chooser on the campaign map; not in a mission, off the map state, under an open editor, without a campaign or main hero.
     [Fact]
@@ -306,11 +305,11 @@ public class EditorTests
         string start = "&lt;studio version=\"1\"&gt;", entries = "<entry id=\"eastern_footman\" key=\"troop.min\">broken</entry><entry id=\"main_hero\" key=\"troop.sex\">1</entry>" +
             "<entry id=\"" + ghost + "\" key=\"troop.name\">Ghost</entry>";
         File.WriteAllText(file, File.ReadAllText(file).Replace(start, start + Escaped(entries)));
-        int logged = Log.Length;
+        int logged = Play.Log.Length;
         Play.Run("load " + file);
         Assert.Matches("^western_footman: Iron Guard (?s:.*) tattoo \"scar\"", Play.Run("show western_footman"));
         Assert.Contains("  race 0, male,", Play.Run("show main_hero"));
-        string log = Log.Substring(logged);
+        string log = Play.Log.Substring(logged);
         Assert.Contains("Unable to restore troop eastern_footman", log);
         Assert.DoesNotContain(ghost, log);
         Assert.Contains(Notice + "Unable to apply character change. The saved minimum appearance is invalid.", OnTroop("eastern_footman", "4", "braids"));

@@ -20,12 +20,11 @@ namespace RenbeVo.Tests
 {
     public class FaceGeneratorTests
     {
-        private static BodyGeneratorView View { get { return (BodyGeneratorView)((IFaceGeneratorScreen)ScreenManager.TopScreen).Handler; } }
 
         private static FaceGenerationParams Decoded()
         {
             FaceGenerationParams p = FaceGenerationParams.Create();
-            MBBodyProperties.GetParamsFromKey(ref p, View.BodyGen.CurrentBodyProperties, false, false);
+            MBBodyProperties.GetParamsFromKey(ref p, Play.View.BodyGen.CurrentBodyProperties, false, false);
             return p;
         }
 
@@ -196,7 +195,7 @@ namespace RenbeVo.Tests
             Assert.Equal(8 / 15f, Row(rows, 0), 3);
             Assert.Equal(0.3f, Row(rows, -104), 4);
             Play.Fresh("bodygen main_hero");
-            View.DataSource.SetBodyProperties(Body(5, 30f), false, 1, 1, false);
+            Play.View.DataSource.SetBodyProperties(Body(5, 30f), false, 1, 1, false);
             rows = Play.Run("rows");
             Assert.Contains("gender 1, race 1, undo False, redo False", rows);
             Assert.Equal(30f, Row(rows, -19));
@@ -208,7 +207,7 @@ namespace RenbeVo.Tests
         {
             Play.Fresh("bodygen main_hero", "set 0 0.9");
             string before = Play.Run("rows");
-            BodyProperties body = View.BodyGen.CurrentBodyProperties;
+            BodyProperties body = Play.View.BodyGen.CurrentBodyProperties;
             var refused = new (ulong Picks, float Age, int Race, int Gender, string Message)[]
             {
                 (25, 30f, 0, 0, "invalid hairstyle index (25; available 20)"),
@@ -221,8 +220,8 @@ namespace RenbeVo.Tests
                 (5, 30f, 0, 2, "unavailable race or gender"),
             };
             foreach (var r in refused)
-                Assert.Contains(r.Message, Assert.Throws<FormatException>(() => View.DataSource.SetBodyProperties(Body(r.Picks, r.Age), false, r.Race, r.Gender, true)).Message);
-            Assert.Equal(body, View.BodyGen.CurrentBodyProperties);
+                Assert.Contains(r.Message, Assert.Throws<FormatException>(() => Play.View.DataSource.SetBodyProperties(Body(r.Picks, r.Age), false, r.Race, r.Gender, true)).Message);
+            Assert.Equal(body, Play.View.BodyGen.CurrentBodyProperties);
             Assert.Equal(before, Play.Run("rows"));
             Input.SetClipboardText(BodyXml(25, 30f));
             Assert.Contains("[message] " + Play.Title + ": The appearance contains an invalid hairstyle index (25; available 20).", Play.Run("call ExecuteCsImport"));
@@ -234,8 +233,8 @@ namespace RenbeVo.Tests
         {
             Play.Fresh("bodygen main_hero", "set -104 0.4", "set 0 0.9");
             string before = Play.Run("rows");
-            BodyProperties body = View.BodyGen.CurrentBodyProperties;
-            FaceGenVM vm = View.DataSource;
+            BodyProperties body = Play.View.BodyGen.CurrentBodyProperties;
+            FaceGenVM vm = Play.View.DataSource;
             bool thrown = false;
             PropertyChangedEventHandler fail = (sender, e) =>
             {
@@ -246,7 +245,7 @@ namespace RenbeVo.Tests
             vm.PropertyChanged += fail;
             try { Assert.Equal("A binding failed.", Assert.Throws<InvalidOperationException>(() => vm.SetBodyProperties(Body(5, 30f), false, 1, 1, true)).Message); }
             finally { vm.PropertyChanged -= fail; }
-            Assert.Equal(body, View.BodyGen.CurrentBodyProperties);
+            Assert.Equal(body, Play.View.BodyGen.CurrentBodyProperties);
             Assert.Equal(before, Play.Run("rows"));
             string rows = Play.Run("call ExecuteUndo", "rows");
             Assert.Equal(1 / 3f, Row(rows, 0), 3);

@@ -25,9 +25,8 @@ public class FaceToolsTests
 {
     private const string Idle = "-, progress -, speed -, parameter -; face - at 0";
     private static string Presets => Path.Combine(Play.Documents, "RenbeVo", "Presets");
-    private static int Faults => Regex.Matches(File.ReadAllText(Path.Combine(Play.Documents, "ModLogs", "RenbeVo.log")),
+    private static int Faults => Regex.Matches(Play.Log,
         "Character preview could not update; change a preview control to retry.: .*: The current race has no character preview action set.").Count;
-    private static BodyGeneratorView View => (BodyGeneratorView)((IFaceGeneratorScreen)ScreenManager.TopScreen).Handler;
     private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 8);
     private static string Shown(string set, string action) => "Preview: action set as_human_" + set + ", dirt 0; channel 1: action " + action;
 
@@ -211,7 +210,7 @@ public class FaceToolsTests
     public void ValueLabelFollowsSliderChangesAndRefreshes()
     {
         Play.Fresh("bodygen main_hero");
-        FaceGenPropertyVM weight = View.DataSource.BodyProperties.Single(r => r.KeyNo == -17);
+        FaceGenPropertyVM weight = Play.View.DataSource.BodyProperties.Single(r => r.KeyNo == -17);
         var raised = new List<string>();
         weight.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
         Play.Run("set -17 0.7");
@@ -330,7 +329,7 @@ public class FaceToolsTests
     {
         Assert.Contains("Preview: action set as_human_warrior, male skin, dirt 0.4;", Play.Fresh("bodygen main_hero", "set -104 0.4", "tick", "preview"));
         var other = new MBAgentVisuals();
-        other.AddSkinMeshes(new SkinGenerationParams { _faceDirtAmount = 0.1f }, View.BodyGen.CurrentBodyProperties, true, true);
+        other.AddSkinMeshes(new SkinGenerationParams { _faceDirtAmount = 0.1f }, Play.View.BodyGen.CurrentBodyProperties, true, true);
         Assert.Equal(0.1f, other.SkinParams._faceDirtAmount);
     }
 }

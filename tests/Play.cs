@@ -4,6 +4,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using RenbeVo.Host;
 using TaleWorlds.Library;
+using TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator;
+using TaleWorlds.MountAndBlade.View.Screens;
+using TaleWorlds.ScreenSystem;
 using Xunit;
 
 // Harmony patches are process-wide: the module is loaded once and every test plays through it in turn.
@@ -43,6 +46,12 @@ namespace RenbeVo.Tests
             Output.GetStringBuilder().Clear();
             return text;
         }
+
+        /// <summary>The add-on's log.</summary>
+        internal static string Log { get { return File.ReadAllText(Path.Combine(Documents, "ModLogs", "RenbeVo.log")); } }
+
+        /// <summary>The view of the face generator on top of the screens.</summary>
+        internal static BodyGeneratorView View { get { return (BodyGeneratorView)((IFaceGeneratorScreen)ScreenManager.TopScreen).Handler; } }
 
         /// <summary>Types each line into the host and returns what it printed.</summary>
         internal static string Run(params string[] lines)

@@ -15,12 +15,10 @@ namespace RenbeVo.Tests
 {
     public class StartTests
     {
-        private static string Log { get { return File.ReadAllText(Path.Combine(Play.Documents, "ModLogs", "RenbeVo.log")); } }
-
         [Fact]
         public void TheModuleStartsTheWayTheGameStartsIt()
         {
-            Assert.Contains(Play.Title + " 1.0.2 loaded.", Log);
+            Assert.Contains(Play.Title + " 1.0.2 loaded.", Play.Log);
             Assert.Matches("OnBeforeInitialModuleScreenSetAsRoot: InvalidOperationException: The native appearance engine is not loaded\\.\\s+Campaign: main_hero", Play.StartOutput);
             Play.Fresh();
             var behaviors = Play.Host.Starter.CampaignBehaviors.Select(b => b.GetType().Name).ToList();
@@ -41,7 +39,7 @@ namespace RenbeVo.Tests
             Assert.Equal(1, Owned(AccessTools.Method(typeof(FaceGenVM), "Refresh")));
             Assert.Equal(1, Owned(AccessTools.Method(typeof(MBAgentVisuals), "FillEntityWithBodyMeshesWithoutAgentVisuals")));
             Assert.Equal(1, Owned(AccessTools.Method(typeof(MBBodyProperties), "GetRandomBodyProperties")));
-            Assert.Single(Regex.Matches(Log, "Runtime patches initialized"));
+            Assert.Single(Regex.Matches(Play.Log, "Runtime patches initialized"));
         }
 
         [Fact]
@@ -50,11 +48,11 @@ namespace RenbeVo.Tests
             Type type = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "RenbeVo").GetType("DRADATO.CharacterStudio.SubModule");
             var module = (MBSubModuleBase)Activator.CreateInstance(type);
             var starter = new CampaignGameStarter();
-            string before = Log;
+            string before = Play.Log;
             AccessTools.Method(typeof(MBSubModuleBase), "OnGameStart").Invoke(module, new object[] { new Game(), starter });
             Assert.Equal(new[] { "StudioStore", "Life" }, starter.CampaignBehaviors.Select(b => b.GetType().Name));
             Assert.Equal("StudioAgeModel", starter.Models.Single().GetType().Name);
-            Assert.Equal(before, Log);
+            Assert.Equal(before, Play.Log);
         }
 
         [Fact]
