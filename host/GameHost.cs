@@ -132,9 +132,10 @@ namespace RenbeVo.Host
         {
             try
             {
-                if (line.Trim() == "quit") return false;
-                if (InformationManager.OpenInquiry != null) Answer(line.Trim());
-                else Command(line.Trim());
+                line = line.Trim();
+                if (line == "quit") return false;
+                if (InformationManager.OpenInquiry != null) Answer(line);
+                else Command(line);
             }
             catch (Exception e)
             {

@@ -120,6 +120,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
         public MBBindingList<FaceGenPropertyVM> FaceProperties { get; } = new MBBindingList<FaceGenPropertyVM>();
         public MBBindingList<FaceGenPropertyVM> HairProperties { get; } = new MBBindingList<FaceGenPropertyVM>();
         public MBBindingList<FaceGenPropertyVM> TaintProperties { get; } = new MBBindingList<FaceGenPropertyVM>();
+        private IEnumerable<MBBindingList<FaceGenPropertyVM>> Lists { get { return new[] { BodyProperties, FaceProperties, HairProperties, TaintProperties }; } }
         public bool CanChangeGender { get; set; }
         public bool CanChangeRace { get; set; }
         public bool IsUndoEnabled { get; set; }
@@ -170,7 +171,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
             if (clearProperties)
             {
                 FaceGenerationParams p = _faceGenerationParams;
-                BodyProperties.Clear(); FaceProperties.Clear(); HairProperties.Clear(); TaintProperties.Clear();
+                foreach (MBBindingList<FaceGenPropertyVM> list in Lists) list.Clear();
                 int count = MBBodyProperties.GetFaceGenInstancesLength(p.CurrentRace, p.CurrentGender, (int)p.CurrentAge);
                 for (int i = 0; i < Math.Min(count, p.KeyWeights.Length); i++)
                 {
@@ -189,7 +190,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
 
         public override void RefreshValues()
         {
-            foreach (FaceGenPropertyVM row in BodyProperties.Concat(FaceProperties).Concat(HairProperties).Concat(TaintProperties)) row.RefreshValues();
+            foreach (FaceGenPropertyVM row in Lists.SelectMany(list => list)) row.RefreshValues();
         }
 
         public void SetBodyProperties(BodyProperties bodyProperties, bool ignoreDebugValues, int race, int gender, bool recordChange)
@@ -273,12 +274,12 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator
         public override void OnFinalize()
         {
             base.OnFinalize();
-            BodyProperties.Clear(); FaceProperties.Clear(); HairProperties.Clear(); TaintProperties.Clear();
+            foreach (MBBindingList<FaceGenPropertyVM> list in Lists) list.Clear();
         }
 
         private void ResetSliderPrevValues()
         {
-            foreach (FaceGenPropertyVM row in BodyProperties.Concat(FaceProperties).Concat(HairProperties).Concat(TaintProperties)) row.PrevValue = -1f;
+            foreach (FaceGenPropertyVM row in Lists.SelectMany(list => list)) row.PrevValue = -1f;
         }
 
         private void SaveGenderBasedSelectedValues()
