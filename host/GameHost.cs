@@ -239,7 +239,14 @@ namespace RenbeVo.Host
                 case "load":
                     if (!File.Exists(rest)) throw new FileNotFoundException("No save named " + rest + ".");
                     EndCampaign();
-                    StartCampaign(rest);
+                    try { StartCampaign(rest); }
+                    catch
+                    {
+                        // The game goes back to its menu: the half-loaded campaign gives way to a fresh one.
+                        EndCampaign();
+                        StartCampaign(null);
+                        throw;
+                    }
                     break;
                 case "new":
                 case "end": EndCampaign(); StartCampaign(null); break;

@@ -350,7 +350,7 @@ namespace TaleWorlds.Core
         {
             TitleText = titleText; DescriptionText = descriptionText; InquiryElements = inquiryElements;
             MinSelectableOptionCount = minSelectableOptionCount; MaxSelectableOptionCount = maxSelectableOptionCount;
-            AffirmativeText = affirmativeText; NegativeText = negativeText; AffirmativeAction = affirmativeAction; NegativeAction = negativeAction;
+            AffirmativeAction = affirmativeAction; NegativeAction = negativeAction;
         }
 
         public string TitleText { get; }
@@ -358,8 +358,6 @@ namespace TaleWorlds.Core
         public List<InquiryElement> InquiryElements { get; }
         public int MinSelectableOptionCount { get; }
         public int MaxSelectableOptionCount { get; }
-        public string AffirmativeText { get; }
-        public string NegativeText { get; }
         public Action<List<InquiryElement>> AffirmativeAction { get; }
         public Action<List<InquiryElement>> NegativeAction { get; }
     }

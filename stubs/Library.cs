@@ -55,14 +55,12 @@ namespace TaleWorlds.Library
             string negativeText, Action<string> affirmativeAction, Action negativeAction, bool shouldInputBeObfuscated = false,
             Func<string, Tuple<bool, string>> textCondition = null, string soundEventPath = "", string defaultInputText = "")
         {
-            TitleText = titleText; Text = text; AffirmativeText = affirmativeText; NegativeText = negativeText;
+            TitleText = titleText; Text = text;
             AffirmativeAction = affirmativeAction; NegativeAction = negativeAction; TextCondition = textCondition; DefaultInputText = defaultInputText;
         }
 
         public string TitleText { get; }
         public string Text { get; }
-        public string AffirmativeText { get; }
-        public string NegativeText { get; }
         public Action<string> AffirmativeAction { get; }
         public Action NegativeAction { get; }
         public Func<string, Tuple<bool, string>> TextCondition { get; }
@@ -199,12 +197,10 @@ namespace TaleWorlds.ScreenSystem
 
     public class ScreenBase
     {
-        private readonly List<ScreenLayer> _layers = new List<ScreenLayer>();
-
         protected virtual void OnInitialize() { }
         protected virtual void OnFrameTick(float dt) { }
         protected virtual void OnFinalize() { }
-        public void AddLayer(ScreenLayer layer) { _layers.Add(layer); }
+        public void AddLayer(ScreenLayer layer) { }
 
         internal void Initialize() { OnInitialize(); }
         internal void FrameTick(float dt) { OnFrameTick(dt); }

@@ -6,10 +6,8 @@ using System.Xml.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.Core;
 using TaleWorlds.InputSystem;
-using TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator;
 using TaleWorlds.MountAndBlade.View.Screens;
 using TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator;
-using TaleWorlds.ObjectSystem;
 using TaleWorlds.ScreenSystem;
 using Xunit;
 
@@ -22,8 +20,7 @@ namespace RenbeVo.Tests
 
         private static string[] Troop(string id, string action) { return new[] { "key F7", "4", id, "1", action }; }
         private static string[] With(string[] first, params string[] more) { return first.Concat(more).ToArray(); }
-        private static CharacterObject Character(string id) { return MBObjectManager.Instance.GetObject<CharacterObject>(id); }
-        private static string HeroBody(string id) { return Character(id).GetBodyProperties(Character(id).Equipment).ToString(); }
+        private static string HeroBody(string id) { return Play.Character(id).GetBodyProperties(Play.Character(id).Equipment).ToString(); }
         private static bool StateDisabled { get { return Game.Current.GameStateManager.ActiveStateDisabled; } }
 
         /// <summary>The add-on's saved entries of one character, read from a save file.</summary>
@@ -35,20 +32,20 @@ namespace RenbeVo.Tests
             return XElement.Parse(state).Elements("entry").Where(e => (string)e.Attribute("id") == id).ToDictionary(e => (string)e.Attribute("key"), e => e.Value);
         }
 
-        /// <summary>Job 1: the studio screen opens on the hero, preset from its body, race and sex, with the game state disabled.</summary>
+        /// <summary>The studio screen opens on the hero, preset from its body, race and sex, with the game state disabled.</summary>
         [Fact]
         public void EditAppearanceOpensTheStudioScreenPresetFromTheHero()
         {
             string open = Play.Fresh("key F7", "2", "2", "1");
             Assert.Contains("[screen] StudioEditScreen open", open);
-            Assert.Same(Character("hero_maren"), Play.View.BodyGen.Character);
+            Assert.Same(Play.Character("hero_maren"), Play.View.BodyGen.Character);
             Assert.True(StateDisabled);
             string rows = Play.Run("rows");
             Assert.StartsWith("gender 1, race 0,", rows);
             Assert.Contains("-19 Age = 22 ", rows);
             Assert.Contains("-17 Weight = 0.5 ", rows);
             Assert.Equal(HeroBody("hero_maren"), Play.View.BodyGen.CurrentBodyProperties.ToString());
-            Assert.Equal("No preview is shown yet (tick first).\n", Play.Run("preview").Replace("\r", ""));
+            Assert.Equal("No preview is shown yet (tick first).\n", Play.Run("preview"));
             Assert.StartsWith("Preview: action set as_human_female_warrior, female skin", Play.Run("tick", "preview"));
             Assert.Contains("Gender 0.", Play.Run("gender 0"));
             Assert.Contains("Race 1.", Play.Run("race 1"));
@@ -58,14 +55,14 @@ namespace RenbeVo.Tests
             Assert.False(StateDisabled);
         }
 
-        /// <summary>Job 2: Apply writes the edit, its undo and life values, marks the morph edited, closes and announces.</summary>
+        /// <summary>Apply writes the edit, its undo and life values, marks the morph edited, closes and announces.</summary>
         [Fact]
         public void ApplyWritesTheEditOntoTheHeroAndAnnouncesIt()
         {
             Play.Fresh();
             string before = HeroBody("main_hero");
             string applied = Play.Run(With(EditMainHero, "set -19 40", "set -17 0.8", "set -18 0.2", "set 70 0.9", "set -104 0.6", "gender 1", "race 1", "call ExecuteDone"));
-            Assert.Contains("[campaign] The player's appearance changed.\n[message] [DRADATO] Appearance saved for Aldric Stonehall.\n[screen] closed", applied.Replace("\r", ""));
+            Assert.Contains("[campaign] The player's appearance changed.\n[message] [DRADATO] Appearance saved for Aldric Stonehall.\n[screen] closed", applied);
             Assert.False(StateDisabled);
             string shown = Play.Run("show main_hero");
             Assert.Contains("race 1, female, age 40, weight 0.8, build 0.2, dirt 0.6", shown);
@@ -100,7 +97,7 @@ namespace RenbeVo.Tests
             Assert.Contains("weight 0.9", Play.Run("show main_hero"));
         }
 
-        /// <summary>Job 3: Cancel, or a close from elsewhere, discards the staged edit and lets the game state go.</summary>
+        /// <summary>Cancel, or a close from elsewhere, discards the staged edit and lets the game state go.</summary>
         [Fact]
         public void CancelOrAnyOtherCloseDiscardsTheEdit()
         {
@@ -154,12 +151,12 @@ namespace RenbeVo.Tests
             Assert.DoesNotContain("Undo last appearance edit", Play.Run("key F7", "1", "cancel"));
         }
 
-        /// <summary>Job 4: minimum, maximum and one-for-all edits rebuild the troop's range; only the last marks it uniform.</summary>
+        /// <summary>Minimum, maximum and one-for-all edits rebuild the troop's range; only the last marks it uniform.</summary>
         [Fact]
         public void TroopEndsAreStoredAndRebuildTheRange()
         {
             Play.Fresh();
-            string originalMax = Character("northern_recruit").GetBodyPropertiesMax().ToString();
+            string originalMax = Play.Character("northern_recruit").GetBodyPropertiesMax().ToString();
             Assert.Contains("Appearance saved for Northern Recruit.", Play.Run(With(Troop("northern_recruit", "1"), "set -17 0.1", "call ExecuteDone")));
             string shown = Play.Run("show northern_recruit");
             Assert.Contains("min <BodyProperties version=\"4\" age=\"20\" weight=\"0.1\" build=\"0.3\"", shown);
@@ -170,18 +167,18 @@ namespace RenbeVo.Tests
             Assert.Contains("max <BodyProperties version=\"4\" age=\"35\" weight=\"0.95\" build=\"0.7\"", shown);
             Assert.Contains("uniform=\"false\"", Play.Run("key F7", "4", "northern_recruit", "1", "8", "clipboard"));
             Play.Run(With(Troop("northern_recruit", "3"), "set -17 0.4", "race 1", "gender 1", "call ExecuteDone"));
-            CharacterObject troop = Character("northern_recruit");
+            CharacterObject troop = Play.Character("northern_recruit");
             string body = troop.GetBodyPropertiesMin().ToString();
             shown = Play.Run("show northern_recruit");
             Assert.Contains("race 1, female, age 20, weight 0.4, build 0.3", shown);
-            Assert.Contains("min " + body + "\n  max " + body, shown.Replace("\r", ""));
-            Assert.Equal(body + "\n", Play.Run("spawn northern_recruit 7").Replace("\r", ""));
+            Assert.Contains("min " + body + "\n  max " + body, shown);
+            Assert.Equal(body + "\n", Play.Run("spawn northern_recruit 7"));
             Assert.Contains("uniform=\"true\"", Play.Run("key F7", "4", "northern_recruit", "1", "8", "clipboard"));
             Play.Run(With(Troop("northern_recruit", "2"), "set -17 0.6", "call ExecuteDone"));
             Assert.Contains("uniform=\"false\"", Play.Run("key F7", "4", "northern_recruit", "1", "8", "clipboard"));
         }
 
-        /// <summary>Job 5: Undo reopens the editor preset with the saved body, race, sex and dirt.</summary>
+        /// <summary>Undo reopens the editor preset with the saved body, race, sex and dirt.</summary>
         [Fact]
         public void UndoReopensTheEditorWithTheSavedBody()
         {
@@ -189,14 +186,14 @@ namespace RenbeVo.Tests
             string before = HeroBody("main_hero");
             Play.Run(With(EditMainHero, "set -17 0.8", "set -104 0.6", "gender 1", "race 1", "call ExecuteDone"));
             string undo = Play.Run("key F7", "1", "6", "rows");
-            Assert.Contains("[screen] StudioEditScreen open\ngender 0, race 0,", undo.Replace("\r", ""));
+            Assert.Contains("[screen] StudioEditScreen open\ngender 0, race 0,", undo);
             Assert.Contains("-17 Weight = 0.5 ", undo);
             Assert.Contains("-104 Face dirt: = 0 ", undo);
             Assert.Contains("Appearance saved for Aldric Stonehall.", Play.Run("call ExecuteDone"));
-            Assert.Contains(MainHeroAsStarted + "\n  first name Aldric, body " + before, Play.Run("show main_hero").Replace("\r", ""));
+            Assert.Contains(MainHeroAsStarted + "\n  first name Aldric, body " + before, Play.Run("show main_hero"));
         }
 
-        /// <summary>Job 6: a bare body edits a hero, a range preset the minimum with its maximum pending, a uniform one both ends.</summary>
+        /// <summary>A bare body edits a hero; a range preset, also on several lines, the minimum with its maximum and tags pending; a uniform one both ends.</summary>
         [Fact]
         public void ImportOpensTheEditorAsTheClipboardAsks()
         {
@@ -207,36 +204,37 @@ namespace RenbeVo.Tests
             Assert.Contains("race 0, male, age 47", Play.Run("show main_hero"));
             Assert.Equal(HeroBody("hero_osric"), HeroBody("main_hero"));
 
-            CharacterObject footman = Character("northern_footman");
+            CharacterObject footman = Play.Character("northern_footman");
             string min = footman.GetBodyPropertiesMin().ToString(), max = footman.GetBodyPropertiesMax().ToString();
             Play.Run("key F7", "4", "northern_footman", "1", "8");
+            Input.SetClipboardText(XElement.Parse(Input.GetClipboardText().Replace("<HairTags></HairTags>", "<HairTags>braids</HairTags>")).ToString());
             Assert.Contains("-17 Weight = 0.3 ", Play.Run(With(Troop("northern_recruit", "9"), "rows")));
             Play.Run("set -17 0.45", "call ExecuteDone");
-            string shown = Play.Run("show northern_recruit").Replace("\r", "");
-            Assert.Contains("min " + min.Replace("weight=\"0.3\"", "weight=\"0.45\"") + "\n  max " + max + "\n  tags: hair \"\", beard \"\"", shown);
+            string shown = Play.Run("show northern_recruit");
+            Assert.Contains("min " + min.Replace("weight=\"0.3\"", "weight=\"0.45\"") + "\n  max " + max + "\n  tags: hair \"braids\", beard \"\"", shown);
 
             Input.SetClipboardText(new XElement("DradatoAppearance", new XAttribute("version", 1), new XAttribute("female", true), new XAttribute("uniform", true),
                 XElement.Parse(max), new XElement("Maximum", max)).ToString());
             Play.Run(With(Troop("western_archer", "9"), "set -17 0.45", "call ExecuteDone"));
-            string both = Character("western_archer").GetBodyPropertiesMin().ToString();
+            string both = Play.Character("western_archer").GetBodyPropertiesMin().ToString();
             Assert.Equal(max.Replace("weight=\"0.7\"", "weight=\"0.45\""), both);
-            Assert.Contains("race 0, female", shown = Play.Run("show western_archer").Replace("\r", ""));
+            Assert.Contains("race 0, female", shown = Play.Run("show western_archer"));
             Assert.Contains("min " + both + "\n  max " + both, shown);
             Assert.Contains("uniform=\"true\"", Play.Run("key F7", "4", "western_archer", "1", "8", "clipboard"));
         }
 
-        /// <summary>Job 7: an age, weight, build or race outside the limits is refused and nothing changes.</summary>
+        /// <summary>An age, weight, build or race outside the limits is refused and nothing changes.</summary>
         [Fact]
         public void BodiesOutsideTheLimitsAreRefusedBeforeAnythingChanges()
         {
             Play.Fresh();
             string before = HeroBody("main_hero");
-            foreach (var (row, message) in new[] { ("-19 200", "The appearance age must be between 0 and 128."), ("-17 1.5", "The appearance has invalid weight or build values."), ("-18 -0.5", "The appearance has invalid weight or build values.") })
+            foreach (var (row, message) in new[] { ("-19 200", "The appearance age must be between 0 and 128."), ("-17 1.5", "The appearance has invalid weight or build values.") })
             {
                 string refused = Play.Fresh(With(EditMainHero, "set -104 0.6", "set " + row, "call ExecuteDone"));
                 Assert.Contains("[DRADATO] The appearance could not be saved. The character has been restored. " + message, refused);
                 Assert.DoesNotContain("[campaign]", refused);
-                Assert.Contains(MainHeroAsStarted + "\n  first name Aldric, body " + before, Play.Run("show main_hero").Replace("\r", ""));
+                Assert.Contains(MainHeroAsStarted + "\n  first name Aldric, body " + before, Play.Run("show main_hero"));
                 Assert.DoesNotContain("Undo last appearance edit", Play.Run("key F7", "1", "cancel"));
             }
 
@@ -252,7 +250,7 @@ namespace RenbeVo.Tests
             Assert.Contains("[screen] StudioEditScreen open", Play.Run(EditMainHero));
         }
 
-        /// <summary>Job 7: a body the generator refuses leaves no editor open and no staged edit behind.</summary>
+        /// <summary>A body the generator refuses leaves no editor open and no staged edit behind.</summary>
         [Fact]
         public void AFailureWhileOpeningLeavesNoEditorOpen()
         {

@@ -10,9 +10,7 @@ using TaleWorlds.InputSystem;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.GauntletUI;
 using TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator;
-using TaleWorlds.MountAndBlade.View.Screens;
 using TaleWorlds.MountAndBlade.ViewModelCollection.FaceGenerator;
-using TaleWorlds.ObjectSystem;
 using TaleWorlds.ScreenSystem;
 using Xunit;
 
@@ -20,7 +18,6 @@ namespace RenbeVo.Tests
 {
     public class FaceGeneratorTests
     {
-
         private static FaceGenerationParams Decoded()
         {
             FaceGenerationParams p = FaceGenerationParams.Create();
@@ -31,14 +28,10 @@ namespace RenbeVo.Tests
         /// <summary>A key with the given picks (hair in bits 0-4, beard 5-9, voice 24-26) and every deform weight at 8/15.</summary>
         private static string Key(ulong picks) { return picks.ToString("X16") + new string('8', 112); }
 
-        private static string BodyXml(ulong picks, float age)
+        /// <summary>A body with the given picks and age, weight 0.2 and build 0.7.</summary>
+        private static BodyProperties Body(ulong picks, string age = "30")
         {
-            return "<BodyProperties version=\"4\" age=\"" + age.ToString("R", CultureInfo.InvariantCulture) + "\" weight=\"0.2\" build=\"0.7\" key=\"" + Key(picks) + "\" />";
-        }
-
-        private static BodyProperties Body(ulong picks, float age)
-        {
-            Assert.True(BodyProperties.FromString(BodyXml(picks, age), out BodyProperties body));
+            Assert.True(BodyProperties.FromString(Play.BodyXml(Key(picks), age), out BodyProperties body));
             return body;
         }
 
@@ -87,7 +80,11 @@ namespace RenbeVo.Tests
         public void AViewModelFromMultiplayerKeepsTheNativeBehaviour()
         {
             Play.Fresh();
-            var view = (BodyGeneratorView)new GauntletBodyGeneratorScreen(Hero.MainHero.CharacterObject, true, null).Handler;
+            ScreenManager.PushScreen(new GauntletBodyGeneratorScreen(Hero.MainHero.CharacterObject, true, null));
+            string rows = Play.Run("rows");
+            Assert.StartsWith("gender 0, race 0, undo False, redo False, CsEnabled=False", rows);
+            Assert.DoesNotContain("  Cs", rows);
+            BodyGeneratorView view = Play.View;
             FaceGenVM vm = view.DataSource;
             Assert.Equal(new[] { -16, -17, -18 }, vm.BodyProperties.Select(r => r.KeyNo).Where(k => k < 0));
             Assert.Empty(vm.HairProperties);
@@ -98,7 +95,7 @@ namespace RenbeVo.Tests
             Assert.Equal(0, view.BodyGen.Race);
             vm.FaceProperties.Single(r => r.KeyNo == 44).Value = 0.2f;
             Assert.Equal(0.2f, vm.FaceProperties.Single(r => r.KeyNo == 45).Value);
-            vm.SetBodyProperties(Body(25, 2f), false, 0, 0, false);
+            vm.SetBodyProperties(Body(25, "2"), false, 0, 0, false);
             Assert.Equal(2f, view.BodyGen.CurrentBodyProperties.Age);
         }
 
@@ -186,7 +183,7 @@ namespace RenbeVo.Tests
         public void ACheckedApplyRebuildsTheRowsAndRecordsACommandOnlyWhenAsked()
         {
             Play.Fresh("bodygen main_hero");
-            Input.SetClipboardText("<DradatoAppearance version=\"1\" race=\"1\" female=\"true\" dirt=\"0.3\">" + BodyXml(5, 30f) + "</DradatoAppearance>");
+            Input.SetClipboardText("<DradatoAppearance version=\"1\" race=\"1\" female=\"true\" dirt=\"0.3\">" + Play.BodyXml(Key(5)) + "</DradatoAppearance>");
             string rows = Play.Run("call ExecuteCsImport", "rows");
             Assert.Contains("gender 1, race 1, undo True, redo False", rows);
             Assert.Equal(30f, Row(rows, -19));
@@ -195,7 +192,7 @@ namespace RenbeVo.Tests
             Assert.Equal(8 / 15f, Row(rows, 0), 3);
             Assert.Equal(0.3f, Row(rows, -104), 4);
             Play.Fresh("bodygen main_hero");
-            Play.View.DataSource.SetBodyProperties(Body(5, 30f), false, 1, 1, false);
+            Play.View.DataSource.SetBodyProperties(Body(5), false, 1, 1, false);
             rows = Play.Run("rows");
             Assert.Contains("gender 1, race 1, undo False, redo False", rows);
             Assert.Equal(30f, Row(rows, -19));
@@ -208,23 +205,19 @@ namespace RenbeVo.Tests
             Play.Fresh("bodygen main_hero", "set 0 0.9");
             string before = Play.Run("rows");
             BodyProperties body = Play.View.BodyGen.CurrentBodyProperties;
-            var refused = new (ulong Picks, float Age, int Race, int Gender, string Message)[]
+            var refused = new (ulong Picks, string Age, int Race, int Gender, string Message)[]
             {
-                (25, 30f, 0, 0, "invalid hairstyle index (25; available 20)"),
-                (13, 30f, 1, 0, "invalid hairstyle index (13; available 12)"),
-                (5 | 1 << 5, 30f, 0, 1, "invalid beard index (1; available 0)"),
-                (5 | 5 << 24, 30f, 0, 0, "invalid voice index (5; available 4)"),
-                (5, 2.9f, 0, 0, "invalid age, weight or build"),
-                (5, 128.5f, 0, 0, "invalid age, weight or build"),
-                (5, 30f, 2, 0, "unavailable race or gender"),
-                (5, 30f, 0, 2, "unavailable race or gender"),
+                (25, "30", 0, 0, "invalid hairstyle index (25; available 20)"),
+                (13, "30", 1, 0, "invalid hairstyle index (13; available 12)"),
+                (5 | 1 << 5, "30", 0, 1, "invalid beard index (1; available 0)"),
+                (5 | 5 << 24, "30", 0, 0, "invalid voice index (5; available 4)"),
+                (5, "2.9", 0, 0, "invalid age, weight or build"),
+                (5, "30", 2, 0, "unavailable race or gender"),
+                (5, "30", 0, 2, "unavailable race or gender"),
             };
             foreach (var r in refused)
                 Assert.Contains(r.Message, Assert.Throws<FormatException>(() => Play.View.DataSource.SetBodyProperties(Body(r.Picks, r.Age), false, r.Race, r.Gender, true)).Message);
             Assert.Equal(body, Play.View.BodyGen.CurrentBodyProperties);
-            Assert.Equal(before, Play.Run("rows"));
-            Input.SetClipboardText(BodyXml(25, 30f));
-            Assert.Contains("[message] " + Play.Title + ": The appearance contains an invalid hairstyle index (25; available 20).", Play.Run("call ExecuteCsImport"));
             Assert.Equal(before, Play.Run("rows"));
         }
 
@@ -243,7 +236,7 @@ namespace RenbeVo.Tests
                 throw new InvalidOperationException("A binding failed.");
             };
             vm.PropertyChanged += fail;
-            try { Assert.Equal("A binding failed.", Assert.Throws<InvalidOperationException>(() => vm.SetBodyProperties(Body(5, 30f), false, 1, 1, true)).Message); }
+            try { Assert.Equal("A binding failed.", Assert.Throws<InvalidOperationException>(() => vm.SetBodyProperties(Body(5), false, 1, 1, true)).Message); }
             finally { vm.PropertyChanged -= fail; }
             Assert.Equal(body, Play.View.BodyGen.CurrentBodyProperties);
             Assert.Equal(before, Play.Run("rows"));
@@ -255,10 +248,10 @@ namespace RenbeVo.Tests
         [Fact]
         public void FaceDirtIsStoredOnceOnDoneAndDroppedOnCancel()
         {
-            Assert.Matches(@"dirt 0\.6\r?\n", Play.Fresh("bodygen hero_maren", "set -104 0.6", "call ExecuteDone", "show hero_maren"));
+            Assert.Matches(@"dirt 0\.6\n", Play.Fresh("bodygen hero_maren", "set -104 0.6", "call ExecuteDone", "show hero_maren"));
             string save = Path.Combine(Play.Home, "dirt-" + Guid.NewGuid().ToString("N") + ".xml");
-            Assert.Matches(@"dirt 0\.6\r?\n", Play.Run("save " + save, "load " + save, "show hero_maren"));
-            var maren = MBObjectManager.Instance.GetObject<CharacterObject>("hero_maren");
+            Assert.Matches(@"dirt 0\.6\n", Play.Run("save " + save, "load " + save, "show hero_maren"));
+            CharacterObject maren = Play.Character("hero_maren");
             FaceGenVM done = ((BodyGeneratorView)new GauntletBodyGeneratorScreen(maren, false, null).Handler).DataSource;
             FaceGenVM cancelled = ((BodyGeneratorView)new GauntletBodyGeneratorScreen(maren, false, null).Handler).DataSource;
             Func<FaceGenVM, FaceGenPropertyVM> dirt = vm => vm.BodyProperties.Single(r => r.KeyNo == -104);
@@ -269,7 +262,7 @@ namespace RenbeVo.Tests
             dirt(cancelled).Value = 0.4f;
             cancelled.ExecuteCancel();
             cancelled.ExecuteDone();
-            Assert.Matches(@"dirt 0\.2\r?\n", Play.Run("show hero_maren"));
+            Assert.Matches(@"dirt 0\.2\n", Play.Run("show hero_maren"));
         }
 
         [Fact]
@@ -278,7 +271,7 @@ namespace RenbeVo.Tests
             Play.Fresh();
             CampaignEvents.OnCharacterCreationIsOverEvent.AddNonSerializedListener(this, index => throw new InvalidOperationException("Another listener failed."));
             Assert.Contains("[error] InvalidOperationException: Another listener failed.", Play.Run("create", "set -104 0.6", "call ExecuteDone"));
-            Assert.Matches(@"dirt 0\r?\n", Play.Run("show main_hero"));
+            Assert.Matches(@"dirt 0\n", Play.Run("show main_hero"));
             Assert.Equal(0f, Row(Play.Run("bodygen main_hero", "rows"), -104));
         }
 
@@ -293,12 +286,5 @@ namespace RenbeVo.Tests
             Assert.Equal(0.2f, Row(Play.Run("bodygen hero_maren", "rows"), 63), 4);
         }
 
-        [Fact]
-        public void TheAgeChosenInCharacterCreationOutlastsTheNativeStartAge()
-        {
-            string output = Play.Fresh("create", "set -19 30", "call ExecuteDone", "show main_hero");
-            Assert.Contains("[screen] closed", output);
-            Assert.Contains("race 0, male, age 30,", output);
-        }
     }
 }

@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using RenbeVo.Host;
+using TaleWorlds.CampaignSystem;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade.GauntletUI.BodyGenerator;
 using TaleWorlds.MountAndBlade.View.Screens;
+using TaleWorlds.ObjectSystem;
 using TaleWorlds.ScreenSystem;
 using Xunit;
 
@@ -42,7 +44,7 @@ namespace RenbeVo.Tests
 
         private static string Take()
         {
-            string text = Output.ToString();
+            string text = Output.ToString().Replace("\r", "");
             Output.GetStringBuilder().Clear();
             return text;
         }
@@ -52,6 +54,15 @@ namespace RenbeVo.Tests
 
         /// <summary>The view of the face generator on top of the screens.</summary>
         internal static BodyGeneratorView View { get { return (BodyGeneratorView)((IFaceGeneratorScreen)ScreenManager.TopScreen).Handler; } }
+
+        /// <summary>The character, hero or troop template, with the given id.</summary>
+        internal static CharacterObject Character(string id) { return MBObjectManager.Instance.GetObject<CharacterObject>(id); }
+
+        /// <summary>A body as the BodyProperties element that the clipboard and the saves carry.</summary>
+        internal static string BodyXml(string key, string age = "30", string weight = "0.2", string build = "0.7")
+        {
+            return "<BodyProperties version=\"4\" age=\"" + age + "\" weight=\"" + weight + "\" build=\"" + build + "\" key=\"" + key + "\" />";
+        }
 
         /// <summary>Types each line into the host and returns what it printed.</summary>
         internal static string Run(params string[] lines)

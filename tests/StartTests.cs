@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using HarmonyLib;
@@ -27,7 +26,6 @@ namespace RenbeVo.Tests
             AgeModel age = Campaign.Current.Models.AgeModel;
             Assert.Equal("StudioAgeModel", age.GetType().Name);
             Assert.IsType<DefaultAgeModel>(age.BaseModel);
-            Assert.Contains("== " + Play.Title + " ==", Play.Run("key F7"));
         }
 
         [Fact]

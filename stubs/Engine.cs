@@ -68,8 +68,7 @@ namespace TaleWorlds.MountAndBlade
                 Keys.Add(new DeformKeyData((string)key.Attribute("id"), (int)key.Attribute("time"), (int)key.Attribute("group"), (float)key.Attribute("min"), (float)key.Attribute("max")));
         }
 
-        /// <summary>Infants below three have no face instances.</summary>
-        public static int GetFaceGenInstancesLength(int race, int gender, int age) { return age < 3 ? 0 : Keys.Count; }
+        public static int GetFaceGenInstancesLength(int race, int gender, int age) { return Keys.Count; }
 
         public static DeformKeyData GetDeformKeyData(int keyNo, int race, int gender, int age)
         {
