@@ -285,6 +285,5 @@ namespace RenbeVo.Tests
             Assert.Contains("weight 0.51, build 0.49,", later);
             Assert.Equal(0.2f, Row(Play.Run("bodygen hero_maren", "rows"), 63), 4);
         }
-
     }
 }

@@ -58,10 +58,10 @@ namespace RenbeVo.Tests
         /// <summary>The character, hero or troop template, with the given id.</summary>
         internal static CharacterObject Character(string id) { return MBObjectManager.Instance.GetObject<CharacterObject>(id); }
 
-        /// <summary>A body as the BodyProperties element that the clipboard and the saves carry.</summary>
-        internal static string BodyXml(string key, string age = "30", string weight = "0.2", string build = "0.7")
+        /// <summary>A body with build 0.7, as the BodyProperties element that the clipboard and the saves carry.</summary>
+        internal static string BodyXml(string key, string age = "30", string weight = "0.2")
         {
-            return "<BodyProperties version=\"4\" age=\"" + age + "\" weight=\"" + weight + "\" build=\"" + build + "\" key=\"" + key + "\" />";
+            return "<BodyProperties version=\"4\" age=\"" + age + "\" weight=\"" + weight + "\" build=\"0.7\" key=\"" + key + "\" />";
         }
 
         /// <summary>Types each line into the host and returns what it printed.</summary>
