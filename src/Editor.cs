@@ -386,7 +386,7 @@ namespace DRADATO.CharacterStudio
             target.IsFemale = StudioStore.Get(target.StringId, "troop.sex", defaults.Female ? "1" : "0") == "1";
             text = StudioStore.Get(target.StringId, "troop.name", null);
             // When no name is stored, the captured TextObject itself is put back.
-            NameField.SetValue(target, text == null ? (object)defaults.Name : (object)new TextObject(text));
+            NameField.SetValue(target, text == null ? defaults.Name : new TextObject(text));
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ namespace DRADATO.CharacterStudio
             foreach (var key in new[] { "troop.min", "troop.max", "troop.race", "troop.sex", "troop.uniform", "morph", "dirt" }) StudioStore.Remove(target.StringId, key);
             ApplyTroop(target);
             // ApplyTroop does not set dirt, so it is reset from the snapshot here.
-            if (Defaults.TryGetValue(target, out TroopDefault d)) target.FaceDirtAmount = d.Dirt;
+            if (Defaults.TryGetValue(target, out TroopDefault defaults)) target.FaceDirtAmount = defaults.Dirt;
             RefreshPage(); Notice("Original troop appearance restored. Name and tag choices are preserved.");
         }
 
@@ -490,11 +490,11 @@ namespace DRADATO.CharacterStudio
             // A missing or unparsable race falls back to the target's race, while a parsed race
             // outside the installed range is refused.
             if (race < 0 || race >= FaceGen.GetRaceCount()) { Notice("This appearance requires a race that is not installed."); return; }
-            bool female = bool.TryParse((string)doc.Attribute("female"), out bool fv) ? fv : target.IsFemale;
+            bool female = bool.TryParse((string)doc.Attribute("female"), out bool parsedFemale) ? parsedFemale : target.IsFemale;
             string dirt = (string)doc.Attribute("dirt");
             // Dirt must parse with invariant culture to a value from 0 to 1. A missing attribute
             // leaves dirt null, so OpenAppearance writes nothing for it.
-            if (dirt != null && (!float.TryParse(dirt, NumberStyles.Float, CultureInfo.InvariantCulture, out float dirtv) || float.IsNaN(dirtv) || float.IsInfinity(dirtv) || dirtv < 0f || dirtv > 1f)) { Notice("The appearance has an invalid dirt value."); return; }
+            if (dirt != null && (!float.TryParse(dirt, NumberStyles.Float, CultureInfo.InvariantCulture, out float dirtAmount) || float.IsNaN(dirtAmount) || float.IsInfinity(dirtAmount) || dirtAmount < 0f || dirtAmount > 1f)) { Notice("The appearance has an invalid dirt value."); return; }
             // pending collects troop values that OpenAppearance writes after BeginEdit.
             var pending = new Dictionary<string, string>();
             int endpoint = target.IsHero ? 0 : 3;

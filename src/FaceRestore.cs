@@ -370,19 +370,19 @@ namespace DRADATO.CharacterStudio
             if (view == null || !Face.Enabled(view.DataSource))
                 return;
 
-            var expected = view.BodyGen.Character;
-            if (expected == null)
+            var character = view.BodyGen.Character;
+            if (character == null)
                 return;
 
-            var body = expected.GetBodyProperties(expected.Equipment);
+            var body = character.GetBodyProperties(character.Equipment);
             if (body.Age < 3f || body.Age > 128f ||
-                !NativePack.SupportsVariant(expected.Race, expected.IsFemale ? 1 : 0, body.Age))
+                !NativePack.SupportsVariant(character.Race, character.IsFemale ? 1 : 0, body.Age))
             {
                 return;
             }
 
             // recordChange is false, so this initial load adds no command.
-            view.DataSource.SetBodyProperties(body, false, expected.Race, expected.IsFemale ? 1 : 0, false);
+            view.DataSource.SetBodyProperties(body, false, character.Race, character.IsFemale ? 1 : 0, false);
         }
 
         [HarmonyPatch(typeof(FaceGenVM), "SetBodyProperties")]

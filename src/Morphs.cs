@@ -93,14 +93,14 @@ namespace DRADATO.CharacterStudio
                 // Puts every studio key at the midpoint weight. All other key weights stay as
                 // decoded from the value.
                 for (int i = 0; i < indices.Length; i++) parameters.KeyWeights[indices[i]] = .5f;
-                BodyProperties regressed = value;
-                MBBodyProperties.ProduceNumericKeyWithParams(parameters, false, false, ref regressed);
+                BodyProperties normalized = value;
+                MBBodyProperties.ProduceNumericKeyWithParams(parameters, false, false, ref normalized);
                 // Only the re-encoded static part is used. The caller's dynamic properties (age,
                 // weight, build) are kept as passed in.
-                regressed = new BodyProperties(value.DynamicProperties, regressed.StaticProperties);
+                normalized = new BodyProperties(value.DynamicProperties, normalized.StaticProperties);
                 if (Neutral.Count >= 4096) Neutral.Clear();
-                Neutral[key] = regressed;
-                return regressed;
+                Neutral[key] = normalized;
+                return normalized;
             }
             catch (Exception e)
             {

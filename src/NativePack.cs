@@ -214,8 +214,8 @@ namespace DRADATO.CharacterStudio
             int[] ages = { 0, 5, 10, 16, 19 };
             for (int race = 0; race < races; race++)
                 for (int gender = 0; gender < 2; gender++)
-                    for (int age = 0; age < ages.Length; age++)
-                        layout[race * 10 + gender * 5 + age] = HasLayout(race, gender, ages[age]);
+                    for (int slot = 0; slot < ages.Length; slot++)
+                        layout[race * 10 + gender * 5 + slot] = HasLayout(race, gender, ages[slot]);
             return layout;
         }
 

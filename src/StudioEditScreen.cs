@@ -712,11 +712,11 @@ namespace DRADATO.CharacterStudio
             private static void Prefix(FaceGenerator.FaceGenVM __instance, out DoneState __state)
             {
                 __state = null;
-                FaceState dirt;
-                if (!Editor.IsOpen && Face.Enabled(__instance) && Face.TryState(__instance, out dirt) && !dirt.Completed)
+                FaceState state;
+                if (!Editor.IsOpen && Face.Enabled(__instance) && Face.TryState(__instance, out state) && !state.Completed)
                 {
                     // Only needed if native Done throws.
-                    __state = new DoneState(Face.Body(__instance).Character, dirt);
+                    __state = new DoneState(Face.Body(__instance).Character, state);
                 }
 
                 Face.Commit(__instance);
